@@ -198,8 +198,8 @@ int64_t TZF_GetIntensity(TZF_HANDLER h, int64_t scanLineIndex, IntensityCallback
 /* The queries by file name open the scan, ask the same question and close it. */
 #define BY_FILE_NAME(type, name, call) \
     type name(const uint16_t *path) { TZF_HANDLER h = TZF_Sudo_OpenW(path); type result = call; TZF_CloseFile(h); return result; }
-#define TEXT_BY_FILE_NAME(name, key) \
-    int64_t name(const uint16_t *path, char *out) { TZF_HANDLER h = TZF_Sudo_OpenW(path); int64_t status = text(h, key, out, 512); TZF_CloseFile(h); return status; }
+#define TEXT_BY_FILE_NAME(name, call) \
+    int64_t name(const uint16_t *path, char *out) { TZF_HANDLER h = TZF_Sudo_OpenW(path); int64_t status = call(h, out); TZF_CloseFile(h); return status; }
 
 BY_FILE_NAME(int64_t, TZF_GetTiltCompensationStatusFromFileName, TZF_GetTiltCompensationStatus(h))
 BY_FILE_NAME(int64_t, TZF_GetPatchColumnCountFromFileName, TZF_GetPatchColumnCount(h))
@@ -209,9 +209,9 @@ BY_FILE_NAME(int, TZF_NeedsSpeckleFilteringFromFileName, TZF_NeedsSpeckleFilteri
 BY_FILE_NAME(int, TZF_HasBeenReprojectedFromFileName, TZF_HasBeenReprojected(h))
 BY_FILE_NAME(int, TZF_IsColorAvailableForMappingFromFileName, TZF_IsColorAvailableForMapping(h))
 BY_FILE_NAME(int, TZF_ScanContainsColorInformationFromFileName, TZF_ScanContainsColorInformation(h))
-TEXT_BY_FILE_NAME(TZF_GetScanningModeFromFileName, "scanning_mode")
-TEXT_BY_FILE_NAME(TZF_GetColorizationModeFromFileName, "colorization_mode")
-TEXT_BY_FILE_NAME(TZF_GetInstrumentNameFromFileName, "instrument")
+TEXT_BY_FILE_NAME(TZF_GetScanningModeFromFileName, TZF_GetScanningMode)
+TEXT_BY_FILE_NAME(TZF_GetColorizationModeFromFileName, TZF_GetColorizationMode)
+TEXT_BY_FILE_NAME(TZF_GetInstrumentNameFromFileName, TZF_GetInstrumentName)
 
 /* Fills a buffer of 255 UTF-16 units with the datetime text, one unit a byte. */
 int64_t TZF_ScanDateTime(const uint16_t *path, uint16_t *isoDateTime)
