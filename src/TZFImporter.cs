@@ -414,7 +414,7 @@ namespace TZF.Net
         {
             unsafe
             {
-                TZF_GetThumbnail(tzf, GetTumbnailPreview, IntPtr.Zero);
+                TZF_GetThumbnail(tzf, GetThumbnailPreview, IntPtr.Zero);
             }
         }
 
@@ -542,7 +542,7 @@ namespace TZF.Net
         /// Same layout as the preview callbacks: Width times Height times pixelWidth bytes, copied
         /// before the native call returns.
         /// </summary>
-        private unsafe void GetTumbnailPreview(byte* BytePtr, long Width, long Height, long pixelWidth, IntPtr UserOption)
+        private unsafe void GetThumbnailPreview(byte* BytePtr, long Width, long Height, long pixelWidth, IntPtr UserOption)
         {
             thumbnailWidth = (int)Width;
             thumbnailHeight = (int)Height;
