@@ -20,7 +20,6 @@ namespace TZF.Net
         private const long TZF_TILT_NOT_RELIABLE_APPLIED_ON_FRAME = 4;              ///< Possible tilt compensation status value
 
 
-        // Define an enum named eTiltCompensationStatus
         public enum eTiltCompensationStatus
         {
             MEASURED_APPLIED_ON_POINTS = (int)TZF_TILT_MEASURED_APPLIED_ON_POINTS,
