@@ -314,9 +314,7 @@ namespace TZF.Net
                         // Anything after them, such as a fraction or zone, is ignored. A string
                         // shorter than 15 characters makes Substring throw, which lands in the
                         // catch and returns null.
-                        DateTime myDate = System.DateTime.ParseExact(IsoDateTime.ToString().Substring(0, 15), "yyyyMMddTHHmmss", CultureInfo.InvariantCulture);
-
-                        return myDate;
+                        return System.DateTime.ParseExact(IsoDateTime.ToString().Substring(0, 15), "yyyyMMddTHHmmss", CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -662,8 +660,7 @@ namespace TZF.Net
             {
                 // The library returns whole millimetres as a long. Widening it to float can round
                 // values above 2^24.
-                long distance = TZF_SpatialSamplingDistanceInMM(tzf);
-                return distance;
+                return TZF_SpatialSamplingDistanceInMM(tzf);
             }
         }
         public long PatchColumnCount {
